@@ -7,6 +7,10 @@ namespace Braroro.Elvovia.TC.Omnia.ElasticAdapter.Config
     public class RSUMConfig : IRSUMConfig
     {
         public List<string> TopicsForDENMdata { set; get; }
+
+        public string BrokerHost { set; get; }
+
+        public int BrokerPort { set; get; }
     }
 
     /// <summary>

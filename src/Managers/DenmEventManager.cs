@@ -329,10 +329,10 @@ namespace Braroro.Elvovia.TC.Omnia.ElasticAdapter.Managers
             int result = 1800000001;
             try
             {
-                // Same scaling as latitude. For example, -73.25 becomes -732500000. The lower
-                // bound is -1799999999, and anything rejected becomes 1800000001.
+                // Same scaling as latitude. For example, -73.25 becomes -732500000. The accepted
+                // range is -1800000000..1800000000, and anything rejected becomes 1800000001.
                 var converted = Convert.ToInt32(lon * 10 * 1000 * 1000);
-                if (converted >= -1799999999 && converted <= 1800000000)
+                if (converted >= -1800000000 && converted <= 1800000000)
                 {
                     result = converted;
                 }

@@ -1,9 +1,6 @@
 using OmniaServer.DataLayer.V4.Events;
-using OmniaServer.DataLayer.V4.Events.Denm;
-using OmniaServer.DataLayer.V4.Events.Swarm;
 using Braroro.Elvovia.TC.Omnia.ElasticAdapter.Config;
 using Braroro.Elvovia.TC.Omnia.ElasticAdapter.Data;
-using Braroro.Elvovia.TC.Omnia.ElasticAdapter.Enums;
 using Braroro.Elvovia.TC.Omnia.ElasticAdapter.Interop.Mapping;
 using Braroro.Elvovia.TC.Omnia.ElasticAdapter.Models;
 using Braroro.Elvovia.TC.Omnia.ElasticAdapter.Models.ConfigurationModels;

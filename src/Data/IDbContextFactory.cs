@@ -1,0 +1,7 @@
+namespace Braroro.Elvovia.TC.Omnia.ElasticAdapter.Data
+{
+    public interface IDbContextFactory<T>
+    {
+        T GetDbContext();
+    }
+}
