@@ -12,6 +12,7 @@ using Braroro.Elvovia.TC.Omnia.ElasticAdapter.Managers;
 using Braroro.Elvovia.TC.Omnia.ElasticAdapter.Models;
 using Braroro.Elvovia.TC.Omnia.ElasticAdapter.Models.ConfigurationModels.Elastic;
 using Braroro.Elvovia.TC.Omnia.ElasticAdapter.PubSub;
+using Braroro.Elvovia.TC.Omnia.ElasticAdapter.Services;
 using Braroro.Elvovia.TC.Omnia.OmniaServerGateway.Events;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
@@ -28,8 +29,8 @@ namespace Braroro.Elvovia.TC.Omnia.ElasticAdapter
         }
 
         /// <summary>
-        /// Binds the configuration, registers the managers and maps POST /events. Throws the
-        /// config's own exception when a validable config is not valid.
+        /// Binds the configuration, registers the managers and the timed services, and maps
+        /// POST /events. Throws the config's own exception when a validable config is not valid.
         /// </summary>
         public static WebApplication BuildApp(string[] args)
         {
@@ -41,6 +42,7 @@ namespace Braroro.Elvovia.TC.Omnia.ElasticAdapter
 
             services.AddSingleton<IElasticConfig>(Bind<ElasticConfig>(configuration));
             services.AddSingleton<IRSUMConfig>(Bind<RSUMConfig>(configuration));
+            services.AddSingleton<ISyncServiceConfig>(Bind<SyncServiceConfig>(configuration));
             services.AddSingleton<ILogErrorMessageServiceConfig>(Bind<LogErrorMessageServiceConfig>(configuration));
 
             services.AddSingleton<IMapperResolver, ElasticAdapterMapper>();
@@ -52,6 +54,8 @@ namespace Braroro.Elvovia.TC.Omnia.ElasticAdapter
             services.AddSingleton<IOmniaEventManager, OmniaEventManager>();
             services.AddSingleton<IDenmEventManager, DenmEventManager>();
             services.AddSingleton<IEventInstanceManager, EventInstanceManager>();
+            services.AddHostedService<SyncService>();
+            services.AddHostedService<LogErrorMessageService>();
 
             var app = builder.Build();
             app.MapPost("/events", async (HttpRequest request, IEventInstanceManager eventInstanceManager) =>

@@ -102,6 +102,19 @@ namespace ElasticAdapter.Tests
             };
         }
 
+        /// <summary>
+        /// Waits up to 15 seconds for a timed job to bring the condition about.
+        /// </summary>
+        public static async Task Eventually(Func<bool> condition)
+        {
+            for (int i = 0; i < 150 && !condition(); i++)
+            {
+                await Task.Delay(100);
+            }
+
+            Assert.True(condition());
+        }
+
         public async ValueTask DisposeAsync()
         {
             if (Adapter != null)
