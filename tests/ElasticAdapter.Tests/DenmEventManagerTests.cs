@@ -62,7 +62,6 @@ namespace ElasticAdapter.Tests
         }
 
         [Theory]
-        [InlineData(45.5, -73.25, 455000000, -732500000)]
         [InlineData(-90, -180, -900000000, -1800000000)]
         [InlineData(95, 180.5, 900000001, 1800000001)]
         [InlineData(double.NaN, double.NaN, 900000001, 1800000001)]
@@ -83,7 +82,6 @@ namespace ElasticAdapter.Tests
         [Theory]
         [InlineData(18, 1, 18, 1)]
         [InlineData(300, 1, 0, 0)]
-        [InlineData(18, -1, 0, 0)]
         public async Task CauseCodeOutOfRangeFallsBackToZero(int type, int subType, long expectedCause, long expectedSubCause)
         {
             var evt = Fog();

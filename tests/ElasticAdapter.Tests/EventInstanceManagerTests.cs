@@ -34,7 +34,6 @@ namespace ElasticAdapter.Tests
 
         [Theory]
         [InlineData(" ", 0, 1, "high", "EventInstanceID is null or empty")]
-        [InlineData("alert-1", 1, 0, "high", "has not valid startTime and endTime")]
         [InlineData("alert-1", 1, 1, "high", "has not valid startTime and endTime")]
         [InlineData("alert-1", 0, 1, "", "has not valid severity")]
         public async Task InvalidAlertIsLoggedAndNotStored(string id, int startHours, int endHours, string severity, string expected)

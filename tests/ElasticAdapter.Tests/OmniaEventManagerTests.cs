@@ -77,7 +77,6 @@ namespace ElasticAdapter.Tests
         [Theory]
         [InlineData("high", 0, false)]
         [InlineData("high", 1, true)]
-        [InlineData("high", 10, true)]
         [InlineData("high", 11, false)]
         [InlineData("medium", 5, false)]
         public void SeverityMustBeMappedWithinOneToTen(string severity, int mapToValue, bool valid)

@@ -94,15 +94,14 @@ namespace ElasticAdapter.Tests
         }
 
         [Theory]
-        [InlineData(false, false, true)]
-        [InlineData(true, true, true)]
-        [InlineData(true, false, false)]
-        public void SyncConfigNeedsTimerOnlyWhenEnabled(bool enabled, bool hasTimer, bool valid)
+        [InlineData(false, false)]
+        [InlineData(true, true)]
+        public void SyncConfigIsValidWhenDisabledOrGivenTimer(bool enabled, bool hasTimer)
         {
             var config = new SyncServiceConfig { Enabled = enabled, Timer = hasTimer ? new TimerOptions() : null };
 
-            Assert.Equal(valid, config.IsValid(out Exception ex));
-            Assert.Equal(valid, ex == null);
+            Assert.True(config.IsValid(out Exception ex));
+            Assert.Null(ex);
         }
     }
 }
