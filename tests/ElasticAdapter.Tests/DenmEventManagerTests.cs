@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using Braroro.Elvovia.TC.Libs.Abstractions.Mapping;
 using Braroro.Elvovia.TC.Omnia.ElasticAdapter.Config;
 using Braroro.Elvovia.TC.Omnia.ElasticAdapter.Managers;
-using Braroro.Elvovia.TC.Omnia.ElasticAdapter.Models;
 using Xunit;
 
 namespace ElasticAdapter.Tests
@@ -20,16 +19,6 @@ namespace ElasticAdapter.Tests
         {
             host.Build();
             manager = new DenmEventManager(host.Get<IElasticConfig>(), host.Get<IMapperResolver>(), errorLog, broker, host.Get<IRSUMConfig>());
-        }
-
-        public static EventInstance Fog(double durationHours = 2)
-        {
-            var start = DateTime.UtcNow.AddHours(-1);
-            return new EventInstance
-            {
-                EventInstanceID = "alert-1", StartTime = start.ToString("o"), EndTime = start.AddHours(durationHours).ToString("o"),
-                X = 9.19, Y = 45.46, DenmEventType = 18, DenmEventSubType = 1, Status = 'A'
-            };
         }
 
         /// <summary>
@@ -52,7 +41,7 @@ namespace ElasticAdapter.Tests
         [InlineData("alert-1", 25, "ValidityDuration not valid: 90000")]
         public async Task InvalidDenmValuesAreLoggedAndNotSent(string id, double durationHours, string expected)
         {
-            var evt = Fog(durationHours);
+            var evt = TestHost.Fog(durationHours);
             evt.EventInstanceID = id;
 
             Assert.False(await manager.SendEvent(evt));
@@ -67,7 +56,7 @@ namespace ElasticAdapter.Tests
         [InlineData(double.NaN, double.NaN, 900000001, 1800000001)]
         public async Task CoordinatesAreConvertedOrFallBackToUnavailable(double lat, double lon, long expectedLat, long expectedLon)
         {
-            var evt = Fog();
+            var evt = TestHost.Fog();
             evt.Y = lat;
             evt.X = lon;
 
@@ -84,7 +73,7 @@ namespace ElasticAdapter.Tests
         [InlineData(300, 1, 0, 0)]
         public async Task CauseCodeOutOfRangeFallsBackToZero(int type, int subType, long expectedCause, long expectedSubCause)
         {
-            var evt = Fog();
+            var evt = TestHost.Fog();
             evt.DenmEventType = type;
             evt.DenmEventSubType = subType;
 
@@ -103,7 +92,7 @@ namespace ElasticAdapter.Tests
         {
             broker.RejectedTopic = rejectedTopic;
 
-            Assert.Equal(expected, await manager.SendEvent(Fog()));
+            Assert.Equal(expected, await manager.SendEvent(TestHost.Fog()));
 
             Assert.Equal(new List<string> { "rsum/denm", "rsum/second" }, broker.Sent.ConvertAll(x => x.Topic));
         }

@@ -27,7 +27,7 @@ namespace ElasticAdapter.Tests
 
         private static EventInstance Fog()
         {
-            var evt = DenmEventManagerTests.Fog();
+            var evt = TestHost.Fog();
             evt.OmniaEventType = 5;
             evt.OmniaEventSubType = 12;
             evt.Severity = 8;

@@ -103,6 +103,19 @@ namespace ElasticAdapter.Tests
         }
 
         /// <summary>
+        /// A stored Fog event with its DENM values, from an hour ago for durationHours.
+        /// </summary>
+        public static EventInstance Fog(double durationHours = 2)
+        {
+            var start = DateTime.UtcNow.AddHours(-1);
+            return new EventInstance
+            {
+                EventInstanceID = "alert-1", StartTime = start.ToString("o"), EndTime = start.AddHours(durationHours).ToString("o"),
+                X = 9.19, Y = 45.46, DenmEventType = 18, DenmEventSubType = 1, Status = 'A'
+            };
+        }
+
+        /// <summary>
         /// Waits up to 15 seconds for a timed job to bring the condition about.
         /// </summary>
         public static async Task Eventually(Func<bool> condition)

@@ -32,13 +32,13 @@ namespace ElasticAdapter.Tests
             Assert.True(Stored("alert-1").SentToDenm);
             await host.StartOmnia();
             await TestHost.Eventually(() => Stored("alert-1")?.EventCode == "EVT1" && Stored("alert-1").SentToOmnia);
-            Assert.Single(host.Published.Where(x => x.Topic == "rsum/denm"));
+            Assert.Single(host.Published, x => x.Topic == "rsum/denm");
 
             var repository = host.Get<IRepository<EventInstance>>();
-            var expired = DenmEventManagerTests.Fog(0.5);
+            var expired = TestHost.Fog(0.5);
             expired.EventInstanceID = "expired";
             await repository.AddAsync(expired);
-            var unknown = DenmEventManagerTests.Fog();
+            var unknown = TestHost.Fog();
             unknown.EventInstanceID = "unknown";
             unknown.EventCode = "EVT99";
             unknown.SentToOmnia = unknown.SentToDenm = true;
