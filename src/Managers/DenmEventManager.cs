@@ -271,7 +271,7 @@ namespace Braroro.Elvovia.TC.Omnia.ElasticAdapter.Managers
             denmData.denm.management.validityDuration = new ValidityDuration(data.ValidityDuration);
             denmData.denm.management.stationType = new StationType(0);
             denmData.denm.situation = new SituationContainer();
-            denmData.denm.situation.informationQuality = new InformationQuality(0);
+            denmData.denm.situation.informationQuality = new InformationQuality(data.InformationQuality);
             // If the event type or subtype is rejected by the CauseCode constructor, the message
             // still goes out with cause 0/0 and only a warning is logged.
             var cause = new CauseCode(0, 0);

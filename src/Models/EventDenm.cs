@@ -14,6 +14,7 @@ namespace Braroro.Elvovia.TC.Omnia.ElasticAdapter.Models
         public int ValidityDuration { get; set; }
         public DateTime EventTime { get; set; }
         public long StationId { get; set; }
+        public int InformationQuality { get; set; }
     }
 
     public class EventPosition

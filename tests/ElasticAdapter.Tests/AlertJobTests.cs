@@ -35,6 +35,8 @@ namespace ElasticAdapter.Tests
                 Assert.Equal(45, payload.Length);
                 // protocol version 1, message id 1, station id 1000
                 Assert.Equal(new byte[] { 1, 1, 0, 0, 0x03, 0xE8 }, payload.Take(6));
+                // information quality 3, as configured, in bits 340 to 342
+                Assert.Equal(3, (payload[42] >> 1) & 7);
             }
 
             var noPosition = TestHost.Alert("alert-2");

@@ -72,7 +72,8 @@ namespace Braroro.Elvovia.TC.Omnia.ElasticAdapter.Interop.Mapping
                 EventPosition = new EventPosition { EventLatitude = s.Y.Value, EventLongitude = s.X.Value },
                 EventTime = s.StartTime.FromString(),
                 ValidityDuration = (int)(s.EndTime.FromString() - s.StartTime.FromString()).TotalSeconds,
-                StationId = elasticConfig.DenmConfig.StationId
+                StationId = elasticConfig.DenmConfig.StationId,
+                InformationQuality = s.DenmInformationQuality
             });
         }
 
