@@ -125,7 +125,7 @@ namespace Braroro.Elvovia.TC.Omnia.ElasticAdapter.Managers
                 Logger.Warn("Event not valid, error on validation. Event Description: " + omniaEvent.Description, vex);
 
                 //Posso ospitare errori di qualunque tipo, anche imprevedibili
-                //specificando qui che l'errore Ã¨ di vaidazione posso anche scegliere un comportamento diverso: ad esempio non ritentare l'invio se l'eccezione non riguarda validazione omniaEvent
+                //specificando qui che l'errore è di validazione posso anche scegliere un comportamento diverso: ad esempio non ritentare l'invio se l'eccezione non riguarda validazione omniaEvent
                 eventResponse.ResponseException = new ResponseException(vex.Message, vex)
                 {
                     IsValidationException = true
