@@ -26,18 +26,18 @@ namespace Braroro.Elvovia.TC.Omnia.ElasticAdapter.Config
                 return true;
             }
 
-            List<Exception> e = new List<Exception>();
+            List<Exception> errors = new List<Exception>();
             if (Timer == null)
             {
-                e.Add(new ArgumentException($"{nameof(Timer)} is null"));
+                errors.Add(new ArgumentException($"{nameof(Timer)} is null"));
             }
 
             // One problem is returned as is; several are wrapped in an AggregateException.
-            ex = e.Count switch
+            ex = errors.Count switch
             {
                 0 => null,
-                1 => e[0],
-                _ => new AggregateException(e)
+                1 => errors[0],
+                _ => new AggregateException(errors)
             };
 
             return ex == null;

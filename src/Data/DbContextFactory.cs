@@ -7,11 +7,11 @@ namespace Braroro.Elvovia.TC.Omnia.ElasticAdapter.Data
 	{
 		public ElasticAdapterDbContext GetDbContext()
 		{
-			var logContext = new ElasticAdapterDbContext();
+			var dbContext = new ElasticAdapterDbContext();
 			// Creates the SQLite schema on first use, since no migrations are applied.
-			logContext.Database.EnsureCreated();
+			dbContext.Database.EnsureCreated();
 
-			return logContext;
+			return dbContext;
 		}
 	}
 }

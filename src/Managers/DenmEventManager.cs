@@ -145,16 +145,15 @@ namespace Braroro.Elvovia.TC.Omnia.ElasticAdapter.Managers
                 .InformationQuality;
 
             eventInstance.DenmInformationQuality = informationQuality;
-            // This local mapper shadows the injected mapper field.
-            var mapper = elasticConfig.DenmConfig?.MapToDenmConfig?.FirstOrDefault(x =>
+            var denmMapping = elasticConfig.DenmConfig?.MapToDenmConfig?.FirstOrDefault(x =>
                 x.ElasticCategory == eventInstance.ElasticCategory &&
                 x.ElasticSubCategory == eventInstance.ElasticSubCategory &&
                 x.ElasticSeverity == eventInstance.ElasticSeverity);
 
-            if (mapper != null)
+            if (denmMapping != null)
             {
-                eventInstance.DenmEventType = mapper.MapToType;
-                eventInstance.DenmEventSubType = mapper.MapToSubType;
+                eventInstance.DenmEventType = denmMapping.MapToType;
+                eventInstance.DenmEventSubType = denmMapping.MapToSubType;
             }
             else
             {
@@ -265,8 +264,8 @@ namespace Braroro.Elvovia.TC.Omnia.ElasticAdapter.Managers
             // 800001 and the 4095/4095/3601 ellipse are fixed values sent in place of a measured
             // altitude and position confidence. Only latitude and longitude come from the event.
             Altitude altitude = new Altitude(800001, altConfidence);
-            PosConfidenceEllipse eloConfidenceEllipse = new PosConfidenceEllipse(4095L, 4095L, 3601L);
-            ReferencePosition referencePosition = new ReferencePosition(latitude, longitude, eloConfidenceEllipse, altitude);
+            PosConfidenceEllipse posConfidenceEllipse = new PosConfidenceEllipse(4095L, 4095L, 3601L);
+            ReferencePosition referencePosition = new ReferencePosition(latitude, longitude, posConfidenceEllipse, altitude);
             denmData.denm.management.eventPosition = referencePosition;
             denmData.denm.management.validityDuration = new ValidityDuration(data.ValidityDuration);
             denmData.denm.management.stationType = new StationType(0);

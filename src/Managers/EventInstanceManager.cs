@@ -74,7 +74,7 @@ namespace Braroro.Elvovia.TC.Omnia.ElasticAdapter.Managers
                 // The second tuple value is true only when configuration mapping succeeded. When
                 // it is false the instance is still stored, so it stays in the database, but it is
                 // not sent. A later RecoveryEventsNotSent pass retries the mapping and the send.
-                if (!result.hasConfigurationError)
+                if (!result.isConfigurationMapped)
                 {
                     Logger.Warn("EventInstance not valid. Verify configuration.");
                     if (exists)
@@ -85,7 +85,7 @@ namespace Braroro.Elvovia.TC.Omnia.ElasticAdapter.Managers
                 }
 
 
-                if (!ValideteEventInstance(result.eventInstance))
+                if (!ValidateEventInstance(result.eventInstance))
                 {
                     await LogError(result.eventInstance, "EventInstance not valid. Message: " + eventMessage.JsonMessage);
                     return;
@@ -163,7 +163,7 @@ namespace Braroro.Elvovia.TC.Omnia.ElasticAdapter.Managers
                 try
                 {
 
-                    if (!ValideteEventInstance(eventInstance))
+                    if (!ValidateEventInstance(eventInstance))
                     {
                         await LogError(eventInstance, "EventInstance not valid");
                         // An instance that fails basic validation during recovery is deleted,
@@ -325,7 +325,7 @@ namespace Braroro.Elvovia.TC.Omnia.ElasticAdapter.Managers
                 await InsertEventInstance(eventInstance);
         }
 
-        private bool ValideteEventInstance(EventInstance eventInstance)
+        private bool ValidateEventInstance(EventInstance eventInstance)
         {
 
             if (string.IsNullOrWhiteSpace(eventInstance.EventInstanceID))
@@ -349,7 +349,7 @@ namespace Braroro.Elvovia.TC.Omnia.ElasticAdapter.Managers
             }
         }
 
-        private async Task<(EventInstance eventInstance, bool hasConfigurationError, bool exists)> ParseEventMessageToEventInstance(EventMessage eventMessage)
+        private async Task<(EventInstance eventInstance, bool isConfigurationMapped, bool exists)> ParseEventMessageToEventInstance(EventMessage eventMessage)
         {
 
             string message = string.Empty;

@@ -57,11 +57,11 @@ namespace Braroro.Elvovia.TC.Omnia.ElasticAdapter.Managers
             {
                 // The mapper copies the event fields. Time and message are set afterwards so they
                 // override anything the mapping produced.
-                LogErrorMessage es = mapper.Map<LogErrorMessage>(eventInstance);
-                es.LogTimeUTC = Clock.Now.ToStringUtc();
-                es.ErrorMessage = errorMessage;
+                LogErrorMessage logErrorMessage = mapper.Map<LogErrorMessage>(eventInstance);
+                logErrorMessage.LogTimeUTC = Clock.Now.ToStringUtc();
+                logErrorMessage.ErrorMessage = errorMessage;
 
-                await repository.AddAsync(es);
+                await repository.AddAsync(logErrorMessage);
             }
             catch (Exception ex)
             {
@@ -76,9 +76,9 @@ namespace Braroro.Elvovia.TC.Omnia.ElasticAdapter.Managers
             // 7 stays 7.
             var dateOffset = config.DeleteLogOlderThanOffsetDays <= 0 ? 1 : config.DeleteLogOlderThanOffsetDays;
             
-            DateTime expirtedTime = Clock.Now.AddDays(-dateOffset);
+            DateTime expiredTime = Clock.Now.AddDays(-dateOffset);
 
-            Logger.Debug($"Delete log error messages older than {expirtedTime}");
+            Logger.Debug($"Delete log error messages older than {expiredTime}");
             
             // Loads every row into memory first, so deleting inside the loop does not modify the
             // query being enumerated.
@@ -91,7 +91,7 @@ namespace Braroro.Elvovia.TC.Omnia.ElasticAdapter.Managers
                     // Rows newer than the cutoff are kept. If the timestamp cannot be parsed, the
                     // warning is logged and execution falls through, so the unreadable row is
                     // deleted.
-                    if (logErrorMessage.LogTimeUTC.FromString().ToUniversalTime() > expirtedTime)
+                    if (logErrorMessage.LogTimeUTC.FromString().ToUniversalTime() > expiredTime)
                         continue;
                 }
                 catch (Exception ex)
