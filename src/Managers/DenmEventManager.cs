@@ -52,7 +52,7 @@ namespace Braroro.Elvovia.TC.Omnia.ElasticAdapter.Managers
             {
                 var message = "Denm Request timeout, event will send later. EventInstanceID: " +
                               eventInstance.EventInstanceID + ". Ex: " + ex.Message;
-                await LogError(eventInstance, message ?? "");
+                await LogError(eventInstance, message);
             }
             catch (Exception ex)
             {
@@ -62,7 +62,7 @@ namespace Braroro.Elvovia.TC.Omnia.ElasticAdapter.Managers
                     ? "Denm Request timeout. EventInstanceID: " + eventInstance.EventInstanceID + ". Ex: " + ex.Message
                     : "Denm service not reachable, event will send later. EventInstanceID: " +
                       eventInstance.EventInstanceID + ". Ex: " + ex.Message;
-                await LogError(eventInstance, message ?? "");
+                await LogError(eventInstance, message);
             }
 
             return sentToDenm;
@@ -276,7 +276,7 @@ namespace Braroro.Elvovia.TC.Omnia.ElasticAdapter.Managers
             var cause = new CauseCode(0, 0);
             try
             {
-                cause = new CauseCode((int)data.EventType.Value, data.EventSubType.Value);
+                cause = new CauseCode(data.EventType.Value, data.EventSubType.Value);
             }
             catch
             {
@@ -291,7 +291,7 @@ namespace Braroro.Elvovia.TC.Omnia.ElasticAdapter.Managers
                 var outBuffer = new Asn1PerEncodeBuffer(false);
                 denmData.Encode(outBuffer);
                 byte[] result = new byte[outBuffer.MsgByteCnt];
-                System.Array.Copy(outBuffer.Buffer, result, outBuffer.MsgByteCnt);
+                Array.Copy(outBuffer.Buffer, result, outBuffer.MsgByteCnt);
 
                 return result;
             }

@@ -11,8 +11,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using Braroro.Elvovia.TC.Libs.Abstractions;
 using Braroro.Elvovia.TC.Libs.Abstractions.Extensions;
-
-using Logger = Braroro.Elvovia.TC.Libs.Abstractions.Logging.Logger;
+using Braroro.Elvovia.TC.Libs.Abstractions.Logging;
 using Braroro.Elvovia.TC.Libs.Abstractions.Mapping;
 
 namespace Braroro.Elvovia.TC.Omnia.ElasticAdapter.Managers
@@ -63,8 +62,6 @@ namespace Braroro.Elvovia.TC.Omnia.ElasticAdapter.Managers
 
                 var result = await ParseEventMessageToEventInstance(eventMessage);
 
-                var exists = result.exists;
-
                 if (result.eventInstance == null)
                 {
                     await LogMessageValidationError(eventMessage.JsonMessage, "EventMessage not valid. Message: " + eventMessage.JsonMessage);
@@ -77,7 +74,7 @@ namespace Braroro.Elvovia.TC.Omnia.ElasticAdapter.Managers
                 if (!result.isConfigurationMapped)
                 {
                     Logger.Warn("EventInstance not valid. Verify configuration.");
-                    if (exists)
+                    if (result.exists)
                         await UpdateEventInstance(result.eventInstance);
                     else
                         await InsertEventInstance(result.eventInstance);
@@ -95,7 +92,7 @@ namespace Braroro.Elvovia.TC.Omnia.ElasticAdapter.Managers
                 // saved together with the instance.
                 SendEvent(result.eventInstance);
 
-                await SaveEvent(result.eventInstance, exists);
+                await SaveEvent(result.eventInstance, result.exists);
 
             }
             catch (MappingException ex)
@@ -381,10 +378,7 @@ namespace Braroro.Elvovia.TC.Omnia.ElasticAdapter.Managers
 
                 // The match is by message id against EventInstanceID. Every incoming message loads
                 // all instances and parameters.
-                var instanceOnDb = GetEventInstances()?.FirstOrDefault(x => x.EventInstanceID == eventMessage.id);
-
-
-                EventInstance eventInstance = instanceOnDb;
+                EventInstance eventInstance = GetEventInstances()?.FirstOrDefault(x => x.EventInstanceID == eventMessage.id);
 
                 //Check if exists and copy EventInstance values
                 if (eventInstance == null)
@@ -581,7 +575,7 @@ namespace Braroro.Elvovia.TC.Omnia.ElasticAdapter.Managers
 
             foreach (EventInstance eventInstance in instanceList)
             {
-                eventInstance.Parameters = paramList?.Where(x => x.EventInstanceID == eventInstance.EventInstanceID)?.ToList() ?? (new List<EventParameter>());
+                eventInstance.Parameters = paramList?.Where(x => x.EventInstanceID == eventInstance.EventInstanceID).ToList() ?? new List<EventParameter>();
             }
 
 

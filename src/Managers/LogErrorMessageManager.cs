@@ -47,7 +47,7 @@ namespace Braroro.Elvovia.TC.Omnia.ElasticAdapter.Managers
             }
             catch (Exception ex)
             {
-                Logger.Warn($"Error on add log error message", ex);
+                Logger.Warn("Error on add log error message", ex);
             }
         }
 
@@ -65,7 +65,7 @@ namespace Braroro.Elvovia.TC.Omnia.ElasticAdapter.Managers
             }
             catch (Exception ex)
             {
-                Logger.Warn($"Error on add log error message", ex);
+                Logger.Warn("Error on add log error message", ex);
             }
         }
 
@@ -96,7 +96,7 @@ namespace Braroro.Elvovia.TC.Omnia.ElasticAdapter.Managers
                 }
                 catch (Exception ex)
                 {
-                    Logger.Warn($"Error on delete log error message", ex);
+                    Logger.Warn("Error on delete log error message", ex);
                 }
                 
                 await DeleteErrorMessage(logErrorMessage);
@@ -119,7 +119,7 @@ namespace Braroro.Elvovia.TC.Omnia.ElasticAdapter.Managers
             }
             catch (Exception ex)
             {
-                Logger.Warn($"Error on delete log error message", ex);
+                Logger.Warn("Error on delete log error message", ex);
             }
         }
 

@@ -259,10 +259,10 @@ namespace Braroro.Elvovia.TC.Omnia.ElasticAdapter.Managers
                 // Validation exceptions include their message here, and that same message is
                 // appended again below.
                 string requestExceptionMessage = response.ResponseException.IsValidationException ?
-                "OmniaEvent " + eventInstance.EventInstanceID + " not valid. Error on validation. " + response.ResponseException?.Message :
+                "OmniaEvent " + eventInstance.EventInstanceID + " not valid. Error on validation. " + response.ResponseException.Message :
                 "Omnia server not reachable. Event " + eventInstance.EventInstanceID + " will send later";
 
-                await LogError(eventInstance, requestExceptionMessage + ". " + response?.ResponseException?.Message);
+                await LogError(eventInstance, requestExceptionMessage + ". " + response.ResponseException.Message);
             }
             //If not Valid Event and i've errors because my omniaEvent is not valid for omnia, should not retry to send event 
             else if (!response.IsValidEvent && response.Report != null && response.Report.Errors != null && response.Report.Errors.Count > 0)
