@@ -58,6 +58,8 @@ namespace Braroro.Elvovia.TC.Omnia.ElasticAdapter
             services.AddHostedService<LogErrorMessageService>();
 
             var app = builder.Build();
+            // The schema is created once here, so a request and the first sync can't race to create it.
+            app.Services.GetRequiredService<IDbContextFactory<ElasticAdapterDbContext>>().GetDbContext().Dispose();
             app.MapPost("/events", async (HttpRequest request, IEventInstanceManager eventInstanceManager) =>
             {
                 using var reader = new StreamReader(request.Body);
